@@ -63,8 +63,8 @@ namespace Quest.Toad.DB2Wrapper
                 
                 // Create client side of communication channel
                 string sChannelName = "ToadDB2Client-" + m_clientNumber;
-                m_channel = new IpcClientChannel(sChannelName, null);
-                ChannelServices.RegisterChannel(m_channel, true);
+                m_channel = new IpcClientChannel(sChannelName, new BinaryClientFormatterSinkProvider());
+                ChannelServices.RegisterChannel(m_channel, false);
                 
                 // Attach to the server object in server process.
                 string sServerName = "ToadDB2CLP-" + m_clientNumber;

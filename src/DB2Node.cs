@@ -57,6 +57,11 @@ namespace Quest.Toad.DB2Wrapper
             get { return m_NodeDirectoryData.NodeName; }
         }
 
+        public DatabasesCollection Databases
+        {
+            get { return m_DataBasesCollection; }
+        }
+
 		public string LocalLuName
 		{
 			get {return m_NodeDirectoryData.LocalLuName;}

@@ -26,16 +26,16 @@ namespace Quest.Toad.DB2Wrapper
       {
         StringBuilder sb = new StringBuilder();
 
-        sb.AppendFormat("AliasName {1}{0}", AliasName, Environment.NewLine);
-        sb.AppendFormat("DatabaseName {1}{0}", DatabaseName, Environment.NewLine);
-        sb.AppendFormat("DrivePath {1}{0}", DrivePath, Environment.NewLine);
-        sb.AppendFormat("DatabaseSubdirectory {1}{0}", DatabaseSubdirectory, Environment.NewLine);
-        sb.AppendFormat("NodeName {1}{0}", NodeName, Environment.NewLine);
-        sb.AppendFormat("Release {1}{0}", Release, Environment.NewLine);
-        sb.AppendFormat("Comment {1}{0}", Comment, Environment.NewLine);
-        sb.AppendFormat("EntryType {1}{0}", EntryType, Environment.NewLine);
-        sb.AppendFormat("AuthenticationType {1}{0}", AuthenticationType, Environment.NewLine);
-        sb.AppendFormat("GlobalDatabaseName {1}{0}", GlobalDatabaseName, Environment.NewLine);
+        sb.AppendFormat("AliasName {0}{1}", AliasName, Environment.NewLine);
+        sb.AppendFormat("DatabaseName {0}{1}", DatabaseName, Environment.NewLine);
+        sb.AppendFormat("DrivePath {0}{1}", DrivePath, Environment.NewLine);
+        sb.AppendFormat("DatabaseSubdirectory {0}{1}", DatabaseSubdirectory, Environment.NewLine);
+        sb.AppendFormat("NodeName {0}{1}", NodeName, Environment.NewLine);
+        sb.AppendFormat("Release {0}{1}", Release, Environment.NewLine);
+        sb.AppendFormat("Comment {0}{1}", Comment, Environment.NewLine);
+        sb.AppendFormat("EntryType {0}{1}", EntryType, Environment.NewLine);
+        sb.AppendFormat("AuthenticationType {0}{1}", AuthenticationType, Environment.NewLine);
+        sb.AppendFormat("GlobalDatabaseName {0}{1}", GlobalDatabaseName, Environment.NewLine);
 
         return sb.ToString();
       }
