@@ -79,7 +79,7 @@ namespace DB2StandIn
                     {
                         string file = Environment.GetEnvironmentVariable("DB2_INSTANCE_FILE");
                         if (string.IsNullOrEmpty(file))
-                            file = Path.Combine(Path.GetDirectoryName(typeof(Instance).Assembly.Location), "instance.xml");
+                            file = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Instance).Assembly.CodeBase).LocalPath), "instance.xml");
                         s_current = Load(XElement.Load(file));
                     }
                     return s_current;
