@@ -1,0 +1,82 @@
+using System;
+using System.Diagnostics;
+using Quest.Toad.DB2Wrapper;
+using Quest.Toad.Exceptions;
+using Xunit;
+
+namespace Quest.Toad.DB2Wrapper.Tests
+{
+    /// <summary>Ends every CLP helper process that the tests started.</summary>
+    public sealed class HelperProcesses : IDisposable
+    {
+        public void Dispose()
+        {
+            CommandExec.KillAllCLPProcesses();
+        }
+    }
+
+    public class CommandExecTests : IClassFixture<HelperProcesses>
+    {
+        private const string Completed = "DB20000I  The SQL command completed successfully.";
+
+        [Fact]
+        public void CommandOnAConnectionAndTestConnect()
+        {
+            string output = CommandExec.ExecCmd("VALUES 1;\nVALUES 2", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "db2admin", "db2pass", "APP");
+            Assert.Equal(Completed + "\n0\n" + Completed, output.TrimEnd());
+
+            string connect = CommandExec.TestConnect("RSAMPLE", "appuser", "apppass");
+            Assert.Contains("Local database alias   = RSAMPLE", connect);
+        }
+
+        [Fact]
+        public void CommandOnAnAttachment()
+        {
+            string output = CommandExec.ExecCmd("GET DBM CFG", DB2CLPServer.Required.Attach, "SAMPLE", "LOCNODE", "db2admin", "db2pass", null);
+            Assert.Equal(Completed, output.TrimEnd());
+
+            DatabaseException e = Assert.Throws<DatabaseException>(() =>
+                CommandExec.ExecCmd("GET DBM CFG", DB2CLPServer.Required.Attach, "SAMPLE", string.Empty, "db2admin", "db2pass", null));
+            Assert.Equal(DB2Classes.CmdClientInstanceError(), e.Message);
+        }
+
+        [Fact]
+        public void WrongPasswordGivesTheCLPsMessage()
+        {
+            DatabaseException e = Assert.Throws<DatabaseException>(() =>
+                CommandExec.ExecCmd("VALUES 1", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "db2admin", "wrong", null));
+            Assert.StartsWith("SQL30082N", e.Message);
+        }
+
+        [Fact]
+        public void TerminateEndsTheBackEndsConnection()
+        {
+            CommandExec.CommandExecClient client = CommandExec.GetDB2Client(string.Empty, "SAMPLE", "db2admin");
+            CommandExec.ExecCmd(client, "VALUES 1", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "db2admin", "db2pass", null);
+            CommandExec.FreeDB2Client(client);
+
+            CommandExec.CommandExecClient reused = CommandExec.GetDB2Client("TERMINATE", "SAMPLE", "db2admin");
+            Assert.Same(client, reused);
+            Assert.Equal("DB20000I  The TERMINATE command completed successfully.",
+                CommandExec.ExecCmd(reused, "TERMINATE", DB2CLPServer.Required.None, "SAMPLE", string.Empty, "db2admin", "db2pass", null).TrimEnd());
+
+            DatabaseException e = Assert.Throws<DatabaseException>(() =>
+                CommandExec.ExecCmd(reused, "VALUES 1", DB2CLPServer.Required.None, "SAMPLE", string.Empty, "db2admin", "db2pass", null));
+            Assert.Contains("SQL1024N", e.Message);
+            CommandExec.FreeDB2Client(reused);
+        }
+
+        [Fact]
+        public void TerminatedConnectionsAndKilledHelpersLeaveNoProcess()
+        {
+            CommandExec.ExecCmd("VALUES 1", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "appuser", "apppass", null);
+            CommandExec.TerminateCLPConnections("SAMPLE", "appuser");
+            CommandExec.CommandExecClient client = CommandExec.GetDB2Client(string.Empty, "SAMPLE", "appuser");
+            Assert.NotEqual("appuser", client.UserID);
+            CommandExec.FreeDB2Client(client);
+
+            CommandExec.KillAllCLPProcesses();
+            Assert.Empty(Process.GetProcessesByName("ToadDB2CLP"));
+        }
+    }
+}
