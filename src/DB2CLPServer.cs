@@ -95,7 +95,7 @@ namespace Quest.Toad.DB2Wrapper
             string strResult = string.Empty, error = string.Empty;
             int sqlcode = 0;
             Process db2CLP = GetDB2Process();
-            return ExecReset(db2CLP, out strResult, out error, out sqlcode);
+            return !ExecReset(db2CLP, out strResult, out error, out sqlcode);
         }
         public DB2CLPResult ExecCmd(String adminCmd, Required requirements, String terminator, String DBAlias, String instanceNode, String userID, String password, String currentSchema)
         {

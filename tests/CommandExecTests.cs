@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using Quest.Toad.DB2Wrapper;
 using Quest.Toad.Exceptions;
 using Xunit;
@@ -19,14 +20,21 @@ namespace Quest.Toad.DB2Wrapper.Tests
     {
         private const string Completed = "DB20000I  The SQL command completed successfully.";
 
-        [Fact]
-        public void CommandOnAConnectionAndTestConnect()
+        private static int[] Helpers()
         {
-            string output = CommandExec.ExecCmd("VALUES 1;\nVALUES 2", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "db2admin", "db2pass", "APP");
-            Assert.Equal(Completed + "\n0\n" + Completed, output.TrimEnd());
+            return Process.GetProcessesByName("ToadDB2CLP").Select(p => p.Id).OrderBy(id => id).ToArray();
+        }
 
+        [Fact]
+        public void TestConnectThenCommandOnAConnectionInTheSameHelper()
+        {
             string connect = CommandExec.TestConnect("RSAMPLE", "appuser", "apppass");
             Assert.Contains("Local database alias   = RSAMPLE", connect);
+            int[] helpers = Helpers();
+
+            string output = CommandExec.ExecCmd("VALUES 1;\nVALUES 2", DB2CLPServer.Required.Connection, "SAMPLE", string.Empty, "db2admin", "db2pass", "APP");
+            Assert.Equal(Completed + "\n0\n" + Completed, output.TrimEnd());
+            Assert.Equal(helpers, Helpers());
         }
 
         [Fact]
@@ -75,7 +83,11 @@ namespace Quest.Toad.DB2Wrapper.Tests
             Assert.NotEqual("appuser", client.UserID);
             CommandExec.FreeDB2Client(client);
 
+            Process[] helpers = Process.GetProcessesByName("ToadDB2CLP");
+            Assert.NotEmpty(helpers);
             CommandExec.KillAllCLPProcesses();
+            foreach (Process helper in helpers)
+                Assert.True(helper.WaitForExit(10000));
             Assert.Empty(Process.GetProcessesByName("ToadDB2CLP"));
         }
     }
