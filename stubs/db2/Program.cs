@@ -43,30 +43,26 @@ namespace DB2StandIn.Clp
                             exit = 4;
                     }
                 }
-                else if ((match = Regex.Match(command, @"^CONNECT\s+TO\s+(\S+)(?:\s+USER\s+(\S+)\s+USING\s+(.*))?$", RegexOptions.IgnoreCase)).Success)
+                else if ((match = Regex.Match(command, @"^(CONNECT|ATTACH)\s+TO\s+(\S+)(?:\s+USER\s+(\S+)\s+USING\s+(.*))?$", RegexOptions.IgnoreCase)).Success)
                 {
-                    instance.DatabaseOf(match.Groups[1].Value);
-                    instance.CheckUser(match.Groups[2].Value, match.Groups[3].Value);
-                    connected = match.Groups[1].Value.ToUpperInvariant();
+                    bool connect = match.Groups[1].Value.ToUpperInvariant() == "CONNECT";
+                    if (connect)
+                        instance.DatabaseOf(match.Groups[2].Value);
+                    else
+                        instance.CheckNode(match.Groups[2].Value);
+                    instance.CheckUser(match.Groups[3].Value, match.Groups[4].Value);
+                    string name = match.Groups[2].Value.ToUpperInvariant();
+                    if (connect)
+                        connected = name;
+                    else
+                        attached = name;
                     Console.WriteLine();
-                    Console.WriteLine("   Database Connection Information");
+                    Console.WriteLine(connect ? "   Database Connection Information" : "   Instance Attachment Information");
                     Console.WriteLine();
-                    Console.WriteLine(" Database server        = DB2/LINUX");
-                    Console.WriteLine(" SQL authorization ID   = " + (match.Groups[2].Success ? match.Groups[2].Value : Environment.UserName).ToUpperInvariant());
-                    Console.WriteLine(" Local database alias   = " + connected);
-                    Console.WriteLine();
-                }
-                else if ((match = Regex.Match(command, @"^ATTACH\s+TO\s+(\S+)(?:\s+USER\s+(\S+)\s+USING\s+(.*))?$", RegexOptions.IgnoreCase)).Success)
-                {
-                    instance.CheckNode(match.Groups[1].Value);
-                    instance.CheckUser(match.Groups[2].Value, match.Groups[3].Value);
-                    attached = match.Groups[1].Value.ToUpperInvariant();
-                    Console.WriteLine();
-                    Console.WriteLine("   Instance Attachment Information");
-                    Console.WriteLine();
-                    Console.WriteLine(" Instance server        = DB2/LINUX");
-                    Console.WriteLine(" Authorization ID       = " + (match.Groups[2].Success ? match.Groups[2].Value : Environment.UserName).ToUpperInvariant());
-                    Console.WriteLine(" Local instance alias   = " + attached);
+                    Console.WriteLine(connect ? " Database server        = DB2/LINUX" : " Instance server        = DB2/LINUX");
+                    Console.WriteLine((connect ? " SQL authorization ID   = " : " Authorization ID       = ")
+                        + (match.Groups[3].Success ? match.Groups[3].Value : Environment.UserName).ToUpperInvariant());
+                    Console.WriteLine((connect ? " Local database alias   = " : " Local instance alias   = ") + name);
                     Console.WriteLine();
                 }
                 else if (Regex.IsMatch(command, @"^CONNECT\s+RESET$", RegexOptions.IgnoreCase))
