@@ -92,9 +92,9 @@ namespace DB2StandIn
             Instance instance = Read<Instance>(root);
             instance.Partitions = root.Elements("Partition").Select(e => (ushort)(int)e.Attribute("Number")).ToList();
             instance.Users = root.Elements("User").Select(Read<User>).ToList();
-            instance.Nodes = root.Elements("Node").Select(Read<NodeDirectoryScanData>).ToList();
-            instance.Directory = root.Elements("DirectoryEntry").Select(Read<DatabaseDirectoryScanData>).ToList();
-            instance.Dcs = root.Elements("Dcs").Select(Read<DcsDirectoryScanData>).ToList();
+            instance.Nodes = root.Elements("Node").Select(Read<NodeDirectoryScanData>).Select(Blank).ToList();
+            instance.Directory = root.Elements("DirectoryEntry").Select(Read<DatabaseDirectoryScanData>).Select(Blank).ToList();
+            instance.Dcs = root.Elements("Dcs").Select(Read<DcsDirectoryScanData>).Select(Blank).ToList();
             instance.Configuration = root.Elements("Parameter").Select(Read<ConfigurationParameter>).ToList();
             instance.Applications = root.Elements("Application").Select(Read<Application>).ToList();
             instance.Databases = root.Elements("Database").Select(d =>
@@ -130,6 +130,14 @@ namespace DB2StandIn
                     property.SetValue(item, Convert.ChangeType(attribute.Value, property.PropertyType, CultureInfo.InvariantCulture), null);
             }
             return item;
+        }
+
+        /// <summary>Directory entries, as DB2 gives them, hold blank text where the file gives none.</summary>
+        private static T Blank<T>(T entry)
+        {
+            foreach (PropertyInfo property in typeof(T).GetProperties().Where(p => p.PropertyType == typeof(string) && p.GetValue(entry, null) == null))
+                property.SetValue(entry, "", null);
+            return entry;
         }
 
         /// <summary>An XML element whose attributes are the item's properties that have a value.</summary>
