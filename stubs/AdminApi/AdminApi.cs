@@ -368,9 +368,9 @@ namespace Quest.Data.DB2.Admin
             }
             else
             {
-                if (!database.Rows.Any(r => Instance.Same(r.Key, source.Groups[1].Value)))
-                    throw Sql.Error(-204, source.Groups[1].Value);
                 rows = database.Rows.Where(r => Instance.Same(r.Key, source.Groups[1].Value)).Select(r => r.Value).ToList();
+                if (!rows.Any())
+                    throw Sql.Error(-204, source.Groups[1].Value);
             }
 
             foreach (Match condition in Regex.Matches(sql, @"([\w.]+)\s*=\s*'((?:[^']|'')*)'"))
