@@ -18,7 +18,7 @@ namespace Quest.Toad.DB2Wrapper.Tests
         [Fact]
         public void NodeDirectoryMapsEachNodesDatabasesAndTheLocalNode()
         {
-            DB2NodeCollection nodes = new DB2NodeCollection(true, false);
+            DB2NodeCollection nodes = new DB2NodeCollection(true, true);
 
             Assert.Equal(4, nodes.Count);
             Assert.Equal(new[] { "RSAMPLE" }, Aliases(nodes["TCPNODE"].Databases));
@@ -27,6 +27,7 @@ namespace Quest.Toad.DB2Wrapper.Tests
             Assert.Equal(new[] { "SAMPLE" }, Aliases(nodes[""].Databases));
             Assert.Equal("TCPIP", nodes["TCPNODE"].ProtocolType);
             Assert.Contains("TCPIPHostName dbhost.example.com" + Environment.NewLine, nodes.AllProperty);
+            Assert.Equal(new[] { "", "LOCNODE", "TCPNODE" }, new DB2NodeCollection(true, false).Cast<DictionaryEntry>().Select(e => (string)e.Key).OrderBy(k => k));
         }
 
         [Fact]
@@ -34,7 +35,7 @@ namespace Quest.Toad.DB2Wrapper.Tests
         {
             DB2NodeCollection nodes = new DB2NodeCollection(false, false);
 
-            Assert.Equal(3, nodes.Count);
+            Assert.Equal(2, nodes.Count);
             Assert.Null(nodes[""]);
             Assert.Equal(0, nodes["TCPNODE"].Databases.Count);
         }
@@ -42,9 +43,10 @@ namespace Quest.Toad.DB2Wrapper.Tests
         [Fact]
         public void DatabaseDirectoryListsEveryAliasWithLabelledProperties()
         {
-            DatabasesCollection databases = new DatabasesCollection(true, false);
+            DatabasesCollection databases = new DatabasesCollection(true, true);
 
             Assert.Equal(new[] { "HOSTDB", "LSAMPLE", "RSAMPLE", "SAMPLE" }, Aliases(databases));
+            Assert.DoesNotContain("LSAMPLE", Aliases(new DatabasesCollection(true, false)));
             string sample = databases.Cast<DictionaryEntry>().Select(e => (Database)e.Value).Single(d => d.AliasName == "SAMPLE").AllProperty;
             Assert.StartsWith("AliasName SAMPLE" + Environment.NewLine + "DatabaseName SAMPLE" + Environment.NewLine, sample);
             Assert.Contains("EntryType 48" + Environment.NewLine, sample);

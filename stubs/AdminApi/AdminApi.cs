@@ -23,6 +23,8 @@ namespace Quest.Data.DB2.Admin
         private DatabaseData m_database;
         private ushort m_node;
         private int m_scan;
+        private List<NodeDirectoryScanData> m_nodeScan;
+        private List<DatabaseDirectoryScanData> m_directoryScan;
         private List<Tablespace> m_tablespaces;
         private List<TablespaceContainerData> m_containers;
 
@@ -184,7 +186,8 @@ namespace Quest.Data.DB2.Admin
 
         public void OpenNodeDirectoryScan(ref int numEntries, bool includeLDAP, SqlCommunicationArea sqlca)
         {
-            int count = m_instance.Nodes.Count;
+            m_nodeScan = m_instance.Nodes.Where(n => includeLDAP || n.CatalogNodeType != 36).ToList();
+            int count = m_nodeScan.Count;
             Run(sqlca, () =>
             {
                 if (count == 0)
@@ -196,7 +199,7 @@ namespace Quest.Data.DB2.Admin
 
         public NodeDirectoryScanData GetNextNodeDirectoryEntry()
         {
-            return m_scan < m_instance.Nodes.Count ? m_instance.Nodes[m_scan++] : null;
+            return m_scan < m_nodeScan.Count ? m_nodeScan[m_scan++] : null;
         }
 
         public void CloseNodeDirectoryScan()
@@ -206,7 +209,8 @@ namespace Quest.Data.DB2.Admin
 
         public void OpenDirectoryScan(string path, ref int numEntries, bool includeLDAP, SqlCommunicationArea sqlca)
         {
-            int count = m_instance.Directory.Count;
+            m_directoryScan = m_instance.Directory.Where(d => includeLDAP || d.EntryType != 52).ToList();
+            int count = m_directoryScan.Count;
             Run(sqlca, () =>
             {
                 if (count == 0)
@@ -218,7 +222,7 @@ namespace Quest.Data.DB2.Admin
 
         public DatabaseDirectoryScanData GetNextDatabaseDirectoryEntry()
         {
-            return m_scan < m_instance.Directory.Count ? m_instance.Directory[m_scan++] : null;
+            return m_scan < m_directoryScan.Count ? m_directoryScan[m_scan++] : null;
         }
 
         public void CloseDirectoryScan()
