@@ -29,12 +29,14 @@ namespace Quest.Toad.DB2Wrapper
         m_api.AttachToContext();
 
         retval = m_api.GetApplicationSnapshot();
-
-        m_api.DetachFromContext();
       }
       catch (AdminApiException ex)
       {
         throw new Toad.Exceptions.DatabaseException(ex.Message, ex.ErrorCode, Global.CurrentConnection, ex.InnerException);
+      }
+      finally
+      {
+        m_api.DetachFromContext();
       }
 
       return retval;
@@ -55,10 +57,6 @@ namespace Quest.Toad.DB2Wrapper
 
         m_api.ForceApplication(agentIDs, SQLCA);
 
-        // The SQLCA is checked only after detaching, so the context is released before a force
-        // error is raised.
-        m_api.DetachFromContext();
-
         m_api.CheckSQLCAErrorMessage(SQLCA);
       }
       catch (AdminApiException ex)
@@ -69,6 +67,11 @@ namespace Quest.Toad.DB2Wrapper
           throw new Toad.Exceptions.DatabaseException(ex.Message, ex.ErrorCode, Global.CurrentConnection, ex.InnerException);
         else
           throw ex;
+      }
+      finally
+      {
+        // The context is released whether the force fails in the SQLCA or by throwing.
+        m_api.DetachFromContext();
       }
     }
   }

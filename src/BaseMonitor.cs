@@ -32,6 +32,8 @@ namespace Quest.Toad.DB2Wrapper
       }
       catch (AdminApiException ex)
       {
+        // No object is left to dispose, so the attachment is released here.
+        m_api.Detach();
         throw new Toad.Exceptions.DatabaseException(ex.Message, ex.ErrorCode, Global.CurrentConnection, ex.InnerException);
       }
     }

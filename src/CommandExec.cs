@@ -208,6 +208,8 @@ namespace Quest.Toad.DB2Wrapper
             private void StartServer()
             {
                 // Create the process start information
+                if (m_serverProcess != null)
+                    m_serverProcess.Dispose();
                 m_serverProcess = new Process();
                 // The helper executable must sit in Plugins\DB2 under the application directory; a
                 // missing file throws FileNotFoundException below.
@@ -325,6 +327,13 @@ namespace Quest.Toad.DB2Wrapper
                     ChannelServices.UnregisterChannel(m_channel);
                     m_channel = null;
                 }
+
+                // Release the process handle; the process itself keeps running
+                if (m_serverProcess != null)
+                {
+                    m_serverProcess.Dispose();
+                    m_serverProcess = null;
+                }
             }
             #endregion
         }
@@ -341,6 +350,7 @@ namespace Quest.Toad.DB2Wrapper
                 try {
                     p.Kill();
                 } catch { }
+                p.Dispose();
             }
         }
 
@@ -408,10 +418,17 @@ namespace Quest.Toad.DB2Wrapper
                 return null;
             }
 
-            DB2CLPResult result = client.ExecCmd(adminCmd, requirements, DBAlias, instanceNode, userID, password, currentSchema);
-            // Frees the client before checking for errors, so a failed command does not keep it
-            // from the pool.
-            client.InUse = false;
+            DB2CLPResult result;
+            try
+            {
+                result = client.ExecCmd(adminCmd, requirements, DBAlias, instanceNode, userID, password, currentSchema);
+            }
+            finally
+            {
+                // Frees the client before checking for errors, so a failed command, or a helper that
+                // cannot be restarted, does not keep it from the pool.
+                client.InUse = false;
+            }
             if (result.Error)
             {
                 throw new Exceptions.DatabaseException(result.Result, result.ExitCode, Global.CurrentConnection, null);
@@ -444,7 +461,16 @@ namespace Quest.Toad.DB2Wrapper
         {
             // Never a TERMINATE, so a client is always returned here.
             CommandExecClient client = GetDB2Client(string.Empty, DBAlias, userID);
-            DB2CLPResult result = client.ExecCmd(string.Empty, DB2CLPServer.Required.Connection, DBAlias, string.Empty, userID, password, userID);
+            DB2CLPResult result;
+            try
+            {
+                result = client.ExecCmd(string.Empty, DB2CLPServer.Required.Connection, DBAlias, string.Empty, userID, password, userID);
+            }
+            catch
+            {
+                client.InUse = false;
+                throw;
+            }
             if (result.Error)
             {
                 client.InUse = false;

@@ -94,8 +94,8 @@ namespace Quest.Toad.DB2Wrapper
             
             string strResult = string.Empty, error = string.Empty;
             int sqlcode = 0;
-            Process db2CLP = GetDB2Process();
-            return !ExecReset(db2CLP, out strResult, out error, out sqlcode);
+            using (Process db2CLP = GetDB2Process())
+                return !ExecReset(db2CLP, out strResult, out error, out sqlcode);
         }
         public DB2CLPResult ExecCmd(String adminCmd, Required requirements, String terminator, String DBAlias, String instanceNode, String userID, String password, String currentSchema)
         {
@@ -119,6 +119,8 @@ namespace Quest.Toad.DB2Wrapper
                 m_bConnected = false;
                 m_bAttached = false;
                 this.OnTerminate(new EventArgs());
+                inUse = false;
+                db2CLP.Dispose();
                 return(new DB2CLPResult(errorMessage, false, 0, 0));
             }
             
@@ -201,6 +203,7 @@ namespace Quest.Toad.DB2Wrapper
             errorMessage = errorMessage.Replace("\r\r", "\r");
             lastUsed = DateTime.Now;
             inUse = false;
+            db2CLP.Dispose();
             return(new DB2CLPResult(errorMessage, bError, exitcode, sqlcode));
         }
 
@@ -293,8 +296,10 @@ namespace Quest.Toad.DB2Wrapper
 		private static bool ExecDB2(Process db2CLP, out string strResult, out string strError, out int sqlcode)
 		{
 			db2CLP.Start();
+			// Standard error is read alongside, so a full error pipe cannot block the CLP
+			var error = db2CLP.StandardError.ReadToEndAsync();
 			string output = db2CLP.StandardOutput.ReadToEnd();
-			strError = db2CLP.StandardError.ReadToEnd();
+			strError = error.Result;
 			db2CLP.WaitForExit();
 
 			sqlcode = 0;

@@ -369,16 +369,21 @@ namespace Quest.Toad.DB2Wrapper
         }
         finally
         {
-          if (node >= 0 && catalogNode >= 0)
+          try
           {
-            adminApi.ResetNode((ushort)catalogNode, SQLCA);
+            if (node >= 0 && catalogNode >= 0)
+            {
+              adminApi.ResetNode((ushort)catalogNode, SQLCA);
+
+              adminApi.CheckSQLCAErrorMessage(SQLCA);
+            }
+          }
+          finally
+          {
+            adminApi.DetachAndDestroyApplicationContext(applicationContext, SQLCA);
 
             adminApi.CheckSQLCAErrorMessage(SQLCA);
           }
-
-          adminApi.DetachAndDestroyApplicationContext(applicationContext, SQLCA);
-
-          adminApi.CheckSQLCAErrorMessage(SQLCA);
         }
       }
     }
@@ -433,6 +438,7 @@ namespace Quest.Toad.DB2Wrapper
       m_databaseName = databaseName;
       m_userName = userName;
       m_password = password;
+      m_isDBM = isDBM;
       // The version is cloned so that Refresh can still use it even if the caller changes the
       // original array afterwards.
       m_version = (Array)version.Clone();
@@ -446,6 +452,7 @@ namespace Quest.Toad.DB2Wrapper
       m_databaseName = databaseName;
       m_userName = userName;
       m_password = password;
+      m_isDBM = isDBM;
       m_version = (Array)version.Clone();
 
       getDBParameters(databaseName, userName, password, isDBM, version);
@@ -471,6 +478,7 @@ namespace Quest.Toad.DB2Wrapper
       m_databaseName = databaseName;
       m_userName = userName;
       m_password = password;
+      m_isDBM = isDBM;
 
       if (isDBM)
         getDBMParameters(databaseName, userName, password, version, parameters);
@@ -479,13 +487,13 @@ namespace Quest.Toad.DB2Wrapper
     }
 
     /// <summary>
-    /// Always reloads the full database (non-DBM) list on the default node, whichever constructor,
-    /// node or parameter subset was used first.
+    /// Reloads the full list of the same kind (database or instance) on the default node, whichever
+    /// constructor, node or parameter subset was used first.
     /// </summary>
     public void Refresh()
     {
       m_DBParametersList.Clear();
-      getDBParameters(m_databaseName, m_userName, m_password, m_version);
+      getDBParameters(m_databaseName, m_userName, m_password, m_isDBM, m_version);
     }
 
     public bool IsSynchronized
@@ -536,5 +544,6 @@ namespace Quest.Toad.DB2Wrapper
     private string m_userName;
     private string m_password;
     private Array m_version;
+    private bool m_isDBM;
   }
 }

@@ -31,12 +31,14 @@ namespace Quest.Toad.DB2Wrapper
         // m_currentDatabase is the alias exactly as the caller passed it, not the name resolved
         // from the directory.
         snapshot = m_api.GetDatabaseSnapshot(m_currentDatabase);
-
-        m_api.DetachFromContext();
       }
       catch (AdminApiException ex)
       {
         throw new Toad.Exceptions.DatabaseException(ex.Message, ex.ErrorCode, Global.CurrentConnection, ex.InnerException);
+      }
+      finally
+      {
+        m_api.DetachFromContext();
       }
 
       return snapshot;

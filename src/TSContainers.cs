@@ -147,9 +147,8 @@ namespace Quest.Toad.DB2Wrapper
 										if (elem3.Name == "Value")
 										{
 											node = elem3.FirstChild;
-											// An empty Value element has no child; col is not
-											// advanced then, so every later value in that row
-											// moves one column left.
+											// An empty Value element has no child; its cell stays
+											// empty and col still moves on to the next column.
 											if (node != null)
 											{
 												if (m_colTypes[col] == typeInt16)
@@ -170,8 +169,8 @@ namespace Quest.Toad.DB2Wrapper
 												{ //everything else can be copied as string
 													row[col] = node.Value;
 												}
-												col++;
 											}
+											col++;
 										}
 									}
 									m_table.Rows.Add(row);

@@ -45,8 +45,8 @@ namespace Quest.Toad.DB2Wrapper
         /// </summary>
 		public void SetUtilImpact(string password, int partition, int utilID, int utilPriority) 
 		{
-		    // Order is set node, attach, update; the finally undoes the node switch and always
-		    // detaches.
+		    // Order is set node, attach, update; the finally always detaches, then undoes the node
+		    // switch.
 		    try 
 			{
 				// Set node if on a partition
@@ -72,6 +72,8 @@ namespace Quest.Toad.DB2Wrapper
 			}
 			finally 
 			{
+				m_api.Detach();
+
 				// reset node if on another partition
 				if (partition != m_defaultPartition)
 				{
@@ -79,8 +81,6 @@ namespace Quest.Toad.DB2Wrapper
 					m_api.ResetNode((ushort)m_defaultPartition, m_communicationArea);
 					m_api.CheckSQLCAErrorMessage(m_communicationArea);
 				}
-
-				m_api.Detach();
 			}
 		}
 	}

@@ -90,8 +90,8 @@ namespace Quest.Toad.DB2Wrapper
                                     if (elem3.Name == "Value")
                                     {
                                         XmlNode node = elem3.FirstChild;
-                                        // An empty Value element has no child and does not advance
-                                        // col, so the following values shift one column left.
+                                        // An empty Value element has no child; its cell stays empty
+                                        // and col still moves on to the next column.
                                         if (node != null)
                                         {
                                             // Null can be next number or decimal
@@ -122,8 +122,8 @@ namespace Quest.Toad.DB2Wrapper
                                             {
                                                 row[col] = node.Value;
                                             }
-                                            col++;
                                         }
+                                        col++;
                                     }
                                 }
 

@@ -72,6 +72,9 @@ namespace Quest.Toad.DB2Wrapper.Tests
                 CommandExec.ExecCmd(reused, "VALUES 1", DB2CLPServer.Required.None, "SAMPLE", string.Empty, "db2admin", "db2pass", null));
             Assert.Contains("SQL1024N", e.Message);
             CommandExec.FreeDB2Client(reused);
+
+            new DB2CLPServer().TerminateCLPDB2bp();
+            Assert.False(DB2CLPServer.InUse);
         }
 
         [Fact]

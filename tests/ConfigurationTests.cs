@@ -41,6 +41,9 @@ namespace Quest.Toad.DB2Wrapper.Tests
             DBParametersCollection whole = new DBParametersCollection("RSAMPLE", "db2admin", "db2pass", true, Version);
             Assert.Equal(3, whole.Count);
             Assert.Equal("50000", whole["svcename"].CurrentValue);
+            whole.Refresh();
+            Assert.Equal(3, whole.Count);
+            Assert.Equal("50000", whole["svcename"].CurrentValue);
 
             DBParametersCollection named = new DBParametersCollection("SAMPLE", "db2admin", "db2pass", Version, new[] { "mon_heap_sz" }, true, -1, -1);
             Assert.Equal(1, named.Count);

@@ -88,6 +88,8 @@ namespace Quest.Toad.DB2Wrapper.Tests
             DataRow runstats = utilities.Select("UTILITY_ID = '8'")[0];
             Assert.Equal(30, runstats["UTILITY_PRIORITY"]);
             Assert.Equal((short)1, runstats["DBPARTITIONNUM"]);
+            Assert.Equal(DBNull.Value, runstats["UTILITY_DESCRIPTION"]);
+            Assert.Equal("EXECUTE", runstats["UTILITY_STATE"]);
             Assert.Equal(DBNull.Value, runstats["PROGRESS_TOTAL_UNITS"]);
             Assert.Equal(409600000L, utilities.Select("UTILITY_ID = '7'")[0]["PROGRESS_TOTAL_UNITS"]);
         }

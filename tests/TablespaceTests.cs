@@ -80,6 +80,13 @@ namespace Quest.Toad.DB2Wrapper.Tests
             table = doe.Table;
             Assert.Equal(new[] { 352L, 288L }, table.Rows.Cast<DataRow>().Select(r => (long)r["TOTAL_PAGES"]).ToArray());
             Assert.Equal((short)1, table.Rows[1]["DBPARTITIONNUM"]);
+
+            TSContainers unnamed = new TSContainers("TEMPSPACE1", "SAMPLE", "db2admin", "db2pass", true);
+            unnamed.Partitions = new[] { 0, 1 };
+            DataRow empty = unnamed.Table.Rows[1];
+            Assert.Equal(DBNull.Value, empty["CONTAINER_NAME"]);
+            Assert.Equal("0", empty["CONTAINER_TYPE"]);
+            Assert.Equal("1", empty["ACCESSIBLE"]);
         }
 
         [Fact]
