@@ -327,13 +327,6 @@ namespace Quest.Toad.DB2Wrapper
                     ChannelServices.UnregisterChannel(m_channel);
                     m_channel = null;
                 }
-
-                // Release the process handle; the process itself keeps running
-                if (m_serverProcess != null)
-                {
-                    m_serverProcess.Dispose();
-                    m_serverProcess = null;
-                }
             }
             #endregion
         }
